@@ -28,6 +28,10 @@ internal static class Jogo
 
     static Jogo()
     {
+        // What an interrupted run left behind.
+        foreach (var velho in new[] { "button-positions.txt", "diagnostics.txt", "ui-dump.txt", "ui-dump-tela.txt" })
+            File.Delete(AoLado(velho));
+        if (Directory.Exists(Pasta)) Directory.Delete(Pasta, true);
         var porta = new TcpListener(IPAddress.Loopback, 0);
         porta.Start();
         int numero = ((IPEndPoint)porta.LocalEndpoint).Port;
