@@ -88,13 +88,22 @@ public sealed class Anfitriao
             case "arquivo": Responder(resto); break;
             case "cancelar": Responder(null); break;
             case "idioma": SI.Translation.TranslationManager.CurrentLanguage = resto; break;
-            case "esperar": Quadros((int)(float.Parse(resto, CultureInfo.InvariantCulture) * 60)); break;
+            case "esperar": Esperar(float.Parse(resto, CultureInfo.InvariantCulture)); break;
             default: throw new ArgumentException($"comando desconhecido: {partes[0]}");
         }
         Quadros(30);
         // The Edit Photo button goes disabled while the dialog opens: wait until it is up.
         if (_dialogo == null && Elementos().Any(e => e.name == "managerphoto-botao" && !e.enabledInHierarchy))
             _aberto.Wait(5000);
+    }
+
+    /// <summary>Set by the start: waits pass in real time too, as in the game.</summary>
+    public bool TempoReal;
+
+    private void Esperar(float segundos)
+    {
+        Quadros((int)(segundos * 60));
+        if (TempoReal) Thread.Sleep((int)(segundos * 1000));
     }
 
     public void Quadros(int n)

@@ -8,6 +8,7 @@ if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("FMMANAGERPHOTO_ATUA
     Environment.SetEnvironmentVariable("FMMANAGERPHOTO_ATUALIZACAO", "http://127.0.0.1:8000/latest.json");
 
 var anfitriao = Anfitriao.Iniciar();
+anfitriao.TempoReal = true;
 string linha;
 while ((linha = Console.ReadLine()) != null)
 {
