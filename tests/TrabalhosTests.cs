@@ -41,6 +41,7 @@ public class TrabalhosTests
         // Cut to the render's 0.8 and no render: the game's cache and the portrait hold the photo.
         Assert.Equal("FMManagerPhoto_12 480x600", $"{A.Retrato.image.name} {A.Retrato.image.width}x{A.Retrato.image.height}");
         Assert.Same(A.Retrato.image, A.Gerador.m_closeupCache[12]);
+        Assert.Equal(11, A.Gerador.m_currentRequest.ManagerUniqueId);
         File.Delete(Foto(12));
     }
 
