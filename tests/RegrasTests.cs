@@ -57,7 +57,6 @@ public class RegrasTests
     [Fact]
     public void Tamanho_do_render_fica_em_closeup_size_para_o_proximo_inicio()
     {
-        A.Executar("perfil 1");
         var fotos = Tipo("Fotos");
         Chamar("Fotos", "DefinirTamanhoRender", 300, 400);
         Assert.Equal("300x400", File.ReadAllText(AoLado("closeup-size.txt")));

@@ -167,6 +167,7 @@ public class TrabalhosTests
             PerfilSemRostoPorPerto(70 + (ligado ? 1 : 0));
             Assert.Equal(ligado, File.Exists(dump));
             Assert.Equal(ligado ? 4 : 0, Desde(marca).Count(l => l.Contains("sem tecnico por perto (tentativa")));
+            if (!ligado) Assert.True(Desde(marca).Count(l => l.Contains("por perto")) <= 1);
         }
         File.Delete(dump);
         PerfilSemRostoPorPerto(72);
