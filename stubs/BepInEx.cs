@@ -10,16 +10,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = new Version(Version);
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
 
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     public static class Paths

@@ -29,9 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         public Il2CppStructArray(T[] itens) { Itens = itens; }
         public T[] Itens { get; }
-        public int Length => Itens.Length;
-        public T this[int i] { get => Itens[i]; set => Itens[i] = value; }
-        public static implicit operator Il2CppStructArray<T>(T[] itens) => new(itens);
     }
 }
 

@@ -110,7 +110,6 @@ namespace UnityEngine
         public bool Equals(Vector2 outro) => this == outro;
         public override bool Equals(object outro) => outro is Vector2 v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => $"({x:0.##}, {y:0.##})";
     }
 
     public struct Vector2Int
