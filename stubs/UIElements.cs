@@ -195,20 +195,23 @@ namespace UnityEngine.UIElements
             }
         }
 
-        private Vector2 Tamanho() => Oculto ? Vector2.zero
-            : new Vector2(Lado(style.width, style.left, style.right, true), Lado(style.height, style.top, style.bottom, false));
+        private Vector2 Tamanho() => new(Lado(true), Lado(false));
 
-        private float Lado(StyleLength tamanho, StyleLength inicio, StyleLength fim, bool horizontal)
+        /// <summary>The size along one axis.</summary>
+        private float Lado(bool horizontal)
         {
+            if (Oculto) return 0;
+            StyleLength tamanho = horizontal ? style.width : style.height;
+            StyleLength inicio = horizontal ? style.left : style.top, fim = horizontal ? style.right : style.bottom;
             if (tamanho.definido) return tamanho.value.value;
             if (Absoluto && inicio.definido && fim.definido && _pai != null)
-                return (horizontal ? _pai.Tamanho().x : _pai.Tamanho().y) - inicio.value.value - fim.value.value;
+                return _pai.Lado(horizontal) - inicio.value.value - fim.value.value;
             if (!string.IsNullOrEmpty(Texto)) return horizontal ? 7 * Texto.Length : 16;
             float total = 0;
             foreach (var f in _filhos)
             {
                 if (f.Oculto || f.Absoluto) continue;
-                float v = horizontal ? f.Tamanho().x : f.Tamanho().y;
+                float v = f.Lado(horizontal);
                 total = EmLinha == horizontal ? total + v : Math.Max(total, v);
             }
             return total;
@@ -217,14 +220,14 @@ namespace UnityEngine.UIElements
         private float Lugar(StyleLength inicio, StyleLength fim, float tamanho, bool horizontal)
         {
             if (inicio.definido) return inicio.value.value;
-            if (fim.definido && _pai != null) return (horizontal ? _pai.Tamanho().x : _pai.Tamanho().y) - fim.value.value - tamanho;
+            if (fim.definido && _pai != null) return _pai.Lado(horizontal) - fim.value.value - tamanho;
             if (Absoluto || _pai == null || _pai.EmLinha != horizontal) return 0;
             float antes = 0;
             foreach (var irmao in _pai._filhos)
             {
                 if (irmao == this) break;
                 if (irmao.Oculto || irmao.Absoluto) continue;
-                antes += horizontal ? irmao.Tamanho().x : irmao.Tamanho().y;
+                antes += irmao.Lado(horizontal);
             }
             return antes;
         }
