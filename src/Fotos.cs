@@ -266,7 +266,9 @@ internal static class Fotos
         // The texture currently shown is captured before the cache is touched, so Trocar can still
         // find the elements displaying it.
         var antiga = Atual(id);
-        // Dropping the entry forces Textura to reread, crop and cache the new file.
+        // Dropping the entry forces Textura to reread, crop and cache the new file; the old photo
+        // is destroyed once it is swapped out.
+        Texturas.TryGetValue(id, out var velha);
         Texturas.Remove(id);
         var nova = Textura(id);
         if (nova == null) return "falha ao reler a foto gravada";
@@ -275,6 +277,7 @@ internal static class Fotos
         // Without a generator only the on-screen images are updated.
         if (gerador != null) GuardarNoCacheDoJogo(gerador, id, nova);
         Trocar(antiga, nova);
+        if (velha != null) Object.Destroy(velha);
         return null;
     }
 
@@ -303,10 +306,10 @@ internal static class Fotos
                 return;
             }
             var rosto = antiga;
-            // The callback swaps only when a photo had been loaded. Exceptions are caught inside
-            // it because it runs later, outside this try.
+            // The callback swaps, then destroys, the photo only when one had been loaded.
+            // Exceptions are caught inside it because it runs later, outside this try.
             gerador.GetCloseupTexture(configuracao, id,
-                (Action<Texture2D>)(_ => { try { if (rosto != null) Trocar(rosto, _); } catch (Exception ex) { Plugin.Registro.LogWarning($"troca do rosto 3D: {ex.Message}"); } }));
+                (Action<Texture2D>)(_ => { try { if (rosto != null) { Trocar(rosto, _); Object.Destroy(rosto); } } catch (Exception ex) { Plugin.Registro.LogWarning($"troca do rosto 3D: {ex.Message}"); } }));
         }
         catch (Exception ex)
         {
