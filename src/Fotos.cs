@@ -305,11 +305,10 @@ internal static class Fotos
                 Plugin.Registro.LogWarning($"sem os dados do rosto 3D do tecnico {id}: aparece ao reabrir a tela");
                 return;
             }
-            var rosto = antiga;
             // The callback swaps, then destroys, the photo only when one had been loaded.
             // Exceptions are caught inside it because it runs later, outside this try.
             gerador.GetCloseupTexture(configuracao, id,
-                (Action<Texture2D>)(_ => { try { if (rosto != null) { Trocar(rosto, _); Object.Destroy(rosto); } } catch (Exception ex) { Plugin.Registro.LogWarning($"troca do rosto 3D: {ex.Message}"); } }));
+                (Action<Texture2D>)(render => { try { if (antiga != null) { Trocar(antiga, render); Object.Destroy(antiga); } } catch (Exception ex) { Plugin.Registro.LogWarning($"troca do rosto 3D: {ex.Message}"); } }));
         }
         catch (Exception ex)
         {
