@@ -605,7 +605,7 @@ public partial class BotaoEditar : MonoBehaviour
         recipiente.hierarchy.Add(m.Barra);
 
         Posicionar(m);
-        m.Movel.Prender(m.Barra, "manager-profile");
+        m.Movel.Prender(m.Barra, BotaoMovel.ChavePerfil);
         AtualizarRotulos(m);
         return m;
     }
