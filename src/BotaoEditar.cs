@@ -278,9 +278,8 @@ public partial class BotaoEditar : MonoBehaviour
             if (raiz == null) continue;
 
             List<VisualElement> candidatos = Arvore.Visiveis(raiz,
-                e => IdDaImagem(e, texturas) is { } id
-                    ? true
-                    : IdDoTexto(e) is { } i && (Fotos.EhTecnico(i) || Fotos.TemFoto(i)));
+                e => IdDaImagem(e, texturas) != null
+                    || IdDoTexto(e) is { } i && (Fotos.EhTecnico(i) || Fotos.TemFoto(i)));
 
             // Image candidates are only possible when some face texture is known.
             if (texturas.Count > 0)
