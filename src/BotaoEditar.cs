@@ -285,10 +285,10 @@ public partial class BotaoEditar : MonoBehaviour
             if (texturas.Count > 0)
             {
                 // Das imagens grandes, a maior primeiro.
-                List<VisualElement> mascarados = candidatos.FindAll(e =>
+                List<VisualElement> retratos = candidatos.FindAll(e =>
                     IdDaImagem(e, texturas) != null && Arvore.Visivel(e) && Area(e) >= 6400);
-                mascarados.Sort((a, b) => Area(b).CompareTo(Area(a)));
-                foreach (VisualElement el in mascarados)
+                retratos.Sort((a, b) => Area(b).CompareTo(Area(a)));
+                foreach (VisualElement el in retratos)
                 {
                     VisualElement acoes = ProcurarAcoes(el);
                     // A pair that already has a bar is skipped so the scan can go on to another
@@ -615,11 +615,11 @@ public partial class BotaoEditar : MonoBehaviour
     /// </summary>
     private static VisualElement Recipiente(VisualElement acoes)
     {
-        Rect cartao = acoes.worldBound;
+        Rect botao = acoes.worldBound;
         // The target column lies two and a half button widths left of the button's left edge: a
         // button at x 1000 that is 100 wide gives 750. The first ancestor reaching 750 or further
         // left is chosen.
-        float coluna = cartao.xMin - cartao.width * 2.5f;
+        float coluna = botao.xMin - botao.width * 2.5f;
         VisualElement el = acoes.hierarchy.parent;
         // Stops at an element that has no parent, so the topmost ancestor can come back; the
         // result is null only when the button itself has no parent.
