@@ -399,11 +399,11 @@ internal static class Fotos
             Arvore.Percorrer(documento.rootVisualElement, el =>
             {
                 var img = el.TryCast<Image>();
-                var viaUni = el.TryCast<SI.UI.Image>();
+                var imagemSI = el.TryCast<SI.UI.Image>();
                 // An element matches by its image or by the SI.UI.Image retained texture, but the
                 // swap always writes Image.image.
                 if (img != null && ((img.image != null && img.image.Pointer == alvo)
-                    || (viaUni?.m_retainedTexture != null && viaUni.m_retainedTexture.Pointer == alvo)))
+                    || (imagemSI?.m_retainedTexture != null && imagemSI.m_retainedTexture.Pointer == alvo)))
                 {
                     img.image = nova;
                     trocados++;
