@@ -316,15 +316,15 @@ internal sealed class BotaoMovel
         // The untranslated rectangle of the button in panel space. The allowed offset range is
         // measured from it: for a button at x=100 with width 200 in a 0–1920 panel, dx can go from
         // -100 to 1620.
-        var correndo = new Rect(
+        var semDesloc = new Rect(
             pai.worldBound.x + atual.x, pai.worldBound.y + atual.y, atual.width, atual.height);
         // Until layout has run, the positions are NaN or the panel is not sized, and the offset
         // passes through unchanged.
-        if (float.IsNaN(correndo.x) || float.IsNaN(correndo.y) || limite.width <= 1f)
+        if (float.IsNaN(semDesloc.x) || float.IsNaN(semDesloc.y) || limite.width <= 1f)
             return d;
         return new Vector2(
-            MathF.Round(Entre(d.x, limite.xMin - correndo.xMin, limite.xMax - correndo.xMax)),
-            MathF.Round(Entre(d.y, limite.yMin - correndo.yMin, limite.yMax - correndo.yMax)));
+            MathF.Round(Entre(d.x, limite.xMin - semDesloc.xMin, limite.xMax - semDesloc.xMax)),
+            MathF.Round(Entre(d.y, limite.yMin - semDesloc.yMin, limite.yMax - semDesloc.yMax)));
     }
 
     private static void Mover(VisualElement? e, float dx, float dy)
